@@ -5,6 +5,7 @@ using System.Workflow.Activities;
 namespace InterfaceContract
 {
     [ServiceContract]
+    [ServiceKnownType(typeof(MyObject))]
     public interface IFireEventTest
     {
         /// <summary>
