@@ -79,8 +79,11 @@ namespace WelvaLix.WorkflowEventService
             object result = _inner.Invoke(instance, inputs, out outputs);
             var e = (ExternalDataEventArgs)inputs[1];
             if (Option == WorkflowFireEventOption.NoInstance)
+            {
+                var queueName = WorkflowHelper.QueueName(EventType, EventName, e);
                 foreach (var workflow in WorkflowHelper.Runtime.GetLoadedWorkflows())
-                    workflow.EnqueueItem(WorkflowHelper.QueueName(EventType, EventName, e), e, null, null);
+                    workflow.EnqueueItem(queueName, e, null, null);
+            }
             else if (Option == WorkflowFireEventOption.UseConnectionProxy)
                 WorkflowEventService.Send(EventType, EventName, inputs[0], e);
             else
