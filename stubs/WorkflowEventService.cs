@@ -22,8 +22,11 @@ namespace WelvaLix.WorkflowEventService
         public WorkflowRuntime2(string configSectionName) : base(configSectionName) { }
 
         // Mono leaves a synchronous operation's known types out of its serializers: hand them on.
+        // Its per-session instances sit in a dictionary without a lock, so two sessions' first calls
+        // at once can drop one: the services keep no state, so each call gets its own instance.
         public void Attach(ServiceHostBase owner)
         {
+            owner.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.PerCall;
             foreach (var operation in owner.Description.Endpoints.SelectMany(endpoint => endpoint.Contract.Operations))
                 if (operation.Behaviors.Find<DataContractSerializerOperationBehavior>() == null)
                     operation.Behaviors.Add(new KnownTypesBehavior(operation));
