@@ -99,14 +99,14 @@ namespace WelvaLix.WorkflowEventService
     {
         internal static WorkflowRuntime2 Runtime => OperationContext.Current.Host.Extensions.Find<WorkflowRuntime2>();
 
-        /// <summary>Names the queue after the interface, the event and its correlation values.</summary>
+        /// <summary>Names the queue after the interface, the event and its correlation values (alias paths start at e).</summary>
         internal static IComparable QueueName(Type eventType, string eventName, ExternalDataEventArgs e)
         {
             string name = eventType.FullName + "." + eventName;
             foreach (CorrelationParameterAttribute parameter in eventType.GetCustomAttributes(typeof(CorrelationParameterAttribute), true))
                 foreach (CorrelationAliasAttribute alias in eventType.GetEvent(eventName).GetCustomAttributes(typeof(CorrelationAliasAttribute), true))
                     if (alias.Name == parameter.Name)
-                        name += " " + parameter.Name + "=" + e.GetType().GetProperty(alias.Path).GetValue(e, null);
+                        name += " " + parameter.Name + "=" + e.GetType().GetProperty(alias.Path.Split('.')[1]).GetValue(e, null);
             return name;
         }
 

@@ -17,7 +17,7 @@ namespace InterfaceContract
         /// <summary>
         /// Reject is routed to the workflow whose taskName equals the event args' TaskName.
         /// </summary>
-        [CorrelationAlias("taskName", "TaskName")]
+        [CorrelationAlias("taskName", "e.TaskName")]
         event EventHandler<MyEventArgs> Reject;
     }
 }

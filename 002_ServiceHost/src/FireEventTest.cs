@@ -34,10 +34,9 @@ namespace ServiceHost
 
         public void Approve(object sender, ExternalDataEventArgs e)
 		{
-			// The "as" cast yields null for a work item of another type, and the next line then
-			// throws.
+			// The "as" cast yields null for a work item of another type, which logs no name.
 			MyObject my = e.WorkItem as MyObject;
-			Console.WriteLine("Operation Approve - {0}", my.Name);
+			Console.WriteLine("Operation Approve - {0}", my?.Name);
 			// This method carries no attribute, so it raises the Approve event by name through
 			// WorkflowHelper.
 			WorkflowHelper.DispatchEvent(typeof(IWorkflowSimpleEvents), "Approve", sender, e); 
